@@ -83,8 +83,8 @@ internal static class App
         if (dpi == 0) dpi = 96;
         if (Icons.TryGetValue(dpi, out var icon)) return icon;
         var path = Path.Combine(AppContext.BaseDirectory, "Assets", "app.ico");
-        var big = Native.GetSystemMetricsForDpi(Native.SM_CXSMICON, dpi);
-        var small = Native.GetSystemMetricsForDpi(Native.SM_CXICON, dpi);
+        var big = Native.GetSystemMetricsForDpi(Native.SM_CXICON, dpi);
+        var small = Native.GetSystemMetricsForDpi(Native.SM_CXSMICON, dpi);
         return Icons[dpi] = (
             Native.LoadImageW(IntPtr.Zero, path, Native.IMAGE_ICON, big, big, Native.LR_LOADFROMFILE),
             Native.LoadImageW(IntPtr.Zero, path, Native.IMAGE_ICON, small, small, Native.LR_LOADFROMFILE));
@@ -94,7 +94,7 @@ internal static class App
     /// async void, so callers do not wait. An existing main window is reused, and the path is
     /// pushed to its page as an "open" event instead of reloading it.
     /// </summary>
-    public static async void OpenMain(string? path, bool reminder = false)
+    public static async void OpenMain(string? path = null, bool reminder = false)
     {
         Tray.CloseFlyout();
         if (main is not null)
