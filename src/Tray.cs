@@ -42,6 +42,10 @@ internal static class Tray
     /// </summary>
     private static long flyoutClosedAt;
     /// <summary>
+    /// Set while a flyout is being created, so a click in that time opens no second one.
+    /// </summary>
+    private static bool flyoutOpening;
+    /// <summary>
     /// Foreground window that WatchFocus tolerates before the flyout first comes to the front.
     /// </summary>
     private static nint foregroundAtOpen;
@@ -222,9 +226,9 @@ internal static class Tray
     /// reopen it, since that click is what took focus away and closed it.
     private static async void ToggleFlyout()
     {
-        // An open flyout is closed; a click within 400 ms of a close is swallowed, and
-        // flyout?.Close is then a no-op.
-        if (flyout is not null || Environment.TickCount64 - flyoutClosedAt < 400)
+        // An open flyout is closed; a click while one is opening or within 400 ms of a close is
+        // swallowed, and flyout?.Close is then a no-op.
+        if (flyout is not null || flyoutOpening || Environment.TickCount64 - flyoutClosedAt < 400)
         {
             flyout?.Close();
             return;
@@ -232,7 +236,16 @@ internal static class Tray
 
         // The await resumes through Ui's synchronization context, so the fields below are set on
         // the window thread.
-        WebWindow? opened = await WebWindow.Open(WindowKind.Flyout, "/tray", FlyoutRect());
+        WebWindow? opened;
+        flyoutOpening = true;
+        try
+        {
+            opened = await WebWindow.Open(WindowKind.Flyout, "/tray", FlyoutRect());
+        }
+        finally
+        {
+            flyoutOpening = false;
+        }
         if (opened is null)
         {
             return;

@@ -7,6 +7,7 @@
  * registered handler, and falls back to DefWindowProc when the handler returns null or throws.
  */
 using System.Collections.Concurrent;
+using System.Runtime.ExceptionServices;
 using System.Runtime.InteropServices;
 
 namespace TithiPatro;
@@ -147,9 +148,27 @@ internal static class Ui
                 d(state);
                 return;
             }
+            // A callback that throws still sets the event, and its exception is rethrown here on
+            // the calling thread.
             using ManualResetEventSlim done = new();
-            Ui.Post(() => { d(state); done.Set(); });
+            ExceptionDispatchInfo? failure = null;
+            Ui.Post(() =>
+            {
+                try
+                {
+                    d(state);
+                }
+                catch (Exception error)
+                {
+                    failure = ExceptionDispatchInfo.Capture(error);
+                }
+                finally
+                {
+                    done.Set();
+                }
+            });
             done.Wait();
+            failure?.Throw();
         }
 
         /// <summary>
