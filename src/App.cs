@@ -213,7 +213,7 @@ internal static class App
         if (Tray.OnMessage(msg, wParam, lParam) is { } result) return result;
         switch (msg)
         {
-            case Native.WM_TIMER when wParam == 2: Tray.WatchFocus(); return 0;
+            case Native.WM_TIMER when wParam == Tray.FocusTimer: Tray.WatchFocus(); return 0;
             case Native.WM_TIMER when wParam == MinuteTimer: Tick(); return 0;
             case Native.WM_HOTKEY when wParam == HotkeyId: CopyToday(); return 0;
             case Native.WM_POWERBROADCAST when wParam == Native.PBT_APMRESUMEAUTOMATIC: Tick(); return null;

@@ -78,10 +78,9 @@ internal static class Tray
         // key stay, so the next Update tries again.
         if (wanted != iconKey)
         {
-            string id = wanted[..wanted.IndexOf('@')];
-            string path = id == "app"
+            string path = kind == "app"
                 ? Path.Combine(AppContext.BaseDirectory, "Assets", "app.ico")
-                : Path.Combine(AppContext.BaseDirectory, "Assets", "tray", id + ".ico");
+                : Path.Combine(AppContext.BaseDirectory, "Assets", "tray", kind + ".ico");
             nint handle = Native.LoadImageW(nint.Zero, path, Native.IMAGE_ICON, size, size, Native.LR_LOADFROMFILE);
             if (handle != nint.Zero)
             {
@@ -307,7 +306,7 @@ internal static class Tray
             icon = new Native.RECT { Left = pt.X, Top = pt.Y, Right = pt.X, Bottom = pt.Y };
         }
 
-        nint monitor = Native.MonitorFromPoint(new Native.POINT { X = icon.Left, Y = icon.Top }, Native.MONITOR_DEFAULTTONEAREST)!;
+        nint monitor = Native.MonitorFromPoint(new Native.POINT { X = icon.Left, Y = icon.Top }, Native.MONITOR_DEFAULTTONEAREST);
         Native.MONITORINFO info = new() { cbSize = Marshal.SizeOf<Native.MONITORINFO>() };
         Native.GetMonitorInfoW(monitor, ref info);
         Native.GetDpiForMonitor(monitor, 0, out uint dpi, out _);
