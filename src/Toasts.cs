@@ -97,17 +97,17 @@ internal static class Toasts
     /// SecurityElement.Escape replaces &lt;, &gt;, &amp;, quotes and apostrophes with XML entities,
     /// so titles and notes cannot break the markup.
     /// </summary>
-    private static string E(string s) => SecurityElement.Escape(s);
+    private static string Escape(string s) => SecurityElement.Escape(s);
 
     private static string Xml(Toast t, string open)
     {
         // The path is percent-encoded into the query, then the whole URI is XML-escaped, so its &
         // becomes &amp; inside the attribute.
-        string reminder = E("tithipatro://open?path=" + Uri.EscapeDataString(t.Path) + "&from=reminder");
+        string reminder = Escape("tithipatro://open?path=" + Uri.EscapeDataString(t.Path) + "&from=reminder");
         string notes = string.IsNullOrWhiteSpace(t.Notes)
             ? ""
-            : $"<text>{E(t.Notes)}</text>";
-        string visual = $"<visual><binding template=\"ToastGeneric\"><text>{E(t.Title)}</text><text>{E(t.Body)}</text>{notes}</binding></visual>";
+            : $"<text>{Escape(t.Notes)}</text>";
+        string visual = $"<visual><binding template=\"ToastGeneric\"><text>{Escape(t.Title)}</text><text>{Escape(t.Body)}</text>{notes}</binding></visual>";
         // Morning toasts are plain: a click opens the path, with no snooze or buttons.
         if (t.Kind == "morning")
         {
@@ -129,7 +129,7 @@ internal static class Toasts
                   <selection id="1440" content="24 h"/>
                 </input>
                 <action activationType="system" arguments="snooze" hint-inputId="snooze" content=""/>
-                <action activationType="protocol" arguments="{reminder}" content="{E(open)}"/>
+                <action activationType="protocol" arguments="{reminder}" content="{Escape(open)}"/>
                 <action activationType="system" arguments="dismiss" content=""/>
               </actions>
             </toast>
@@ -142,7 +142,7 @@ internal static class Toasts
         try
         {
             XmlDocument xml = new();
-            xml.LoadXml($"<toast duration=\"short\"><visual><binding template=\"ToastGeneric\"><text>{E(title)}</text><text>{E(text)}</text></binding></visual><audio silent=\"true\"/></toast>");
+            xml.LoadXml($"<toast duration=\"short\"><visual><binding template=\"ToastGeneric\"><text>{Escape(title)}</text><text>{Escape(text)}</text></binding></visual><audio silent=\"true\"/></toast>");
             // Reusing the "copied" tag lets a new confirmation replace an earlier one that is
             // still present.
             Notifier().Show(new ToastNotification(xml)

@@ -68,8 +68,8 @@ public class StorageTests
         Assert.Equal(0, Schedule.DaysLeft());
 
         // The page can write the file itself; a new write time makes the next read parse it again.
-        File.WriteAllText(Schedule.File_, Days(yesterday));
-        File.SetLastWriteTimeUtc(Schedule.File_, DateTime.UtcNow.AddMinutes(1));
+        File.WriteAllText(Schedule.FilePath, Days(yesterday));
+        File.SetLastWriteTimeUtc(Schedule.FilePath, DateTime.UtcNow.AddMinutes(1));
         Assert.Equal(-1, Schedule.DaysLeft());
         Assert.Null(Schedule.Today());
 
